@@ -18,6 +18,7 @@ using DiscordRPC;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
 using Newtonsoft.Json.Linq;
+using Button=System.Windows.Forms.Button;
 
 namespace GarbeZa
 {
