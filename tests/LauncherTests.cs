@@ -1,5 +1,5 @@
 /*
- * Form1 driven as a user drives it, on a thread of its own under Xvfb: text boxes by their
+ * Form1 driven as a user drives it, on one shared UI thread under Xvfb: text boxes by their
  * AccessibleName, buttons by their text, the confirmations answered Yes. The stand-in server and
  * the Discord stand-in of stubs/with-stubs.sh are read back from their logs in XDG_RUNTIME_DIR.
  */
