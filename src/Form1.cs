@@ -254,9 +254,9 @@ namespace GarbeZa
                 };
                 // Marking the request handled without supplying a window means no popup opens.
                 core.NewWindowRequested+=(sender,e)=>e.Handled=true;
-                // Only the first completion removes the label. Later completions see that it is
-                // already disposed.
-                core.NavigationCompleted+=(sender,e)=>{ if(!starting.IsDisposed)starting.Dispose(); if(!e.IsSuccess)status.Text="Oyun bağlantısı kurulamadı."; };
+                // The first successful completion removes the label. A failure before it writes the
+                // error into the label, which stays over the player; a later one goes to status.
+                core.NavigationCompleted+=(sender,e)=>{ if(e.IsSuccess&&!starting.IsDisposed)starting.Dispose(); if(!e.IsSuccess)(starting.IsDisposed?status:starting).Text="Oyun bağlantısı kurulamadı."; };
                 // A failed browser process returns the user to the login screen, and BeginInvoke
                 // keeps the disposal outside the event.
                 core.ProcessFailed+=(sender,e)=>{BeginInvoke((Action)(()=>{Logout();status.Text="Oyun ekranı kapandı. Tekrar giriş yapabilirsin."; }));};
