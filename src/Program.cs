@@ -129,7 +129,7 @@ namespace GarbeZa
         {
             return new[]
             {
-                Path.Combine(GetWritableDataPath(),"launcher_error.log"),
+                Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"DorveRixLauncher","launcher_error.log"),
                 Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory),"DorveRixLauncher_error.log"),
                 Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"launcher_error.log")
             };
@@ -144,7 +144,7 @@ namespace GarbeZa
 
             MessageBox.Show(
                 "Firlatici baslatilamadi.\n\nHata:\n"+message+
-                "\n\nLog: "+(string.IsNullOrEmpty(lastLogPath)?Path.Combine(GetWritableDataPath(),"launcher_error.log"):lastLogPath),
+                "\n\nLog: "+(string.IsNullOrEmpty(lastLogPath)?GetLogPaths()[0]:lastLogPath),
                 "DorveRix Launcher",
                 MessageBoxButtons.OK,
                 MessageBoxIcon.Error
