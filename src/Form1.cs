@@ -256,7 +256,7 @@ namespace GarbeZa
                 core.NewWindowRequested+=(sender,e)=>e.Handled=true;
                 // The first successful completion removes the label. A failure before it writes the
                 // error into the label, which stays over the player; a later one goes to status.
-                core.NavigationCompleted+=(sender,e)=>{ if(e.IsSuccess&&!starting.IsDisposed)starting.Dispose(); if(!e.IsSuccess)(starting.IsDisposed?status:starting).Text="Oyun bağlantısı kurulamadı."; };
+                core.NavigationCompleted+=(sender,e)=>{ if(!e.IsSuccess)(starting.IsDisposed?status:starting).Text="Oyun bağlantısı kurulamadı."; else if(!starting.IsDisposed)starting.Dispose(); };
                 // A failed browser process returns the user to the login screen, and BeginInvoke
                 // keeps the disposal outside the event.
                 core.ProcessFailed+=(sender,e)=>{BeginInvoke((Action)(()=>{Logout();status.Text="Oyun ekranı kapandı. Tekrar giriş yapabilirsin."; }));};
