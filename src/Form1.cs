@@ -263,10 +263,10 @@ namespace GarbeZa
                 // This copies the session cookie that HttpClient captured into the WebView2
                 // profile, for the origin's host and path "/", so the embedded page is already
                 // signed in.
-                var cookie=core.CookieManager.CreateCookie(session.CookieName,session.SupportSessionCookie,new Uri(session.Origin).Host,"/");
+                var cookie=core.CookieManager.CreateCookie(session.CookieName,session.SessionCookie,new Uri(session.Origin).Host,"/");
                 cookie.IsSecure=true; cookie.IsHttpOnly=true; core.CookieManager.AddOrUpdateCookie(cookie);
                 // The form's copy of the cookie value is dropped once the browser holds it.
-                session.SupportSessionCookie=null;
+                session.SessionCookie=null;
                 // The script runs in every new document but only styles pages that contain
                 // #game-shell. It scales the 1000×600 stage to fit the window, multiplies by
                 // 1+zoom, and centres it. For example, a 1500×900 window with zoom 0.15 gives fit

@@ -2,7 +2,7 @@
  * Sends the HTTPS login request and turns the server's JSON reply and session cookie into a
  * GameSession. Login checks the endpoint, posts the credentials as JSON, passes the body to Parse,
  * then sets Origin and CookieName from the endpoint and reads the cookie that the handler
- * captured. OpenGame later copies that cookie into the browser and clears SupportSessionCookie.
+ * captured. OpenGame later copies that cookie into the browser and clears SessionCookie.
  */
 using System;
 using System.Net;
@@ -17,7 +17,7 @@ namespace GarbeZa
     {
         internal string User;
         internal string Nickname;
-        internal string SupportSessionCookie;
+        internal string SessionCookie;
         internal string Origin;
         internal string CookieName;
 
@@ -61,7 +61,7 @@ namespace GarbeZa
                     var cookie=handler.CookieContainer.GetCookies(uri)[session.CookieName];
                     // A successful JSON reply without the named cookie still fails the login.
                     if(cookie==null||string.IsNullOrEmpty(cookie.Value)) throw new InvalidOperationException("Oyun oturumu kurulamadı. Tekrar giriş yap.");
-                    session.SupportSessionCookie=cookie.Value;
+                    session.SessionCookie=cookie.Value;
                     return session;
                 }
             }

@@ -123,7 +123,7 @@ namespace GarbeZa.Tests
         public void UnknownSessionEndsOnTheLoginScreen()
         {
             OnForm(form=>{
-                typeof(Form1).GetMethod("OpenGame",BindingFlags.NonPublic|BindingFlags.Instance).Invoke(form,new object[]{new GameSession{User="ali",Nickname="AliKaptan",Origin="https://dorverix.example",CookieName="PHPSESSID",SupportSessionCookie="bilinmiyor"}});
+                typeof(Form1).GetMethod("OpenGame",BindingFlags.NonPublic|BindingFlags.Instance).Invoke(form,new object[]{new GameSession{User="ali",Nickname="AliKaptan",Origin="https://dorverix.example",CookieName="PHPSESSID",SessionCookie="bilinmiyor"}});
                 Until(()=>Shows(form,"Oturum kapandı. Yeniden giriş yapabilirsin."));
             });
         }

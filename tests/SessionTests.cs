@@ -40,7 +40,7 @@ namespace GarbeZa.Tests
             var session=await GameSession.Login("ayse","sifre456","https://"+host+"/api/login.php");
             Assert.Equal("ayse",session.User); Assert.Equal("AyseAtici",session.Nickname);
             Assert.Equal("https://"+host,session.Origin); Assert.Equal(cookieName,session.CookieName);
-            Assert.Matches("^[0-9a-f]{32}$",session.SupportSessionCookie);
+            Assert.Matches("^[0-9a-f]{32}$",session.SessionCookie);
         }
 
         [Fact]
