@@ -77,7 +77,7 @@ namespace GarbeZa
             FormClosing+=(s,e)=>{ if(busy){ e.Cancel=true; return; } player?.Dispose(); discord?.Dispose(); };
             // Discord setup waits until the window is shown. If it fails, discord stays null and
             // presence updates do nothing.
-            Shown+=async(s,e)=>{ InitDiscord(); };
+            Shown+=(s,e)=>InitDiscord();
         }
 
         /// <summary>
